@@ -189,24 +189,29 @@ namespace EtherFax.FaxServer
 			SetState(channel, ChannelState.Idle);
 		}
 
-		// Receives the inbox's faxes while the board runs.
+		// Receives the inbox's faxes while the board runs; a file that can't be read is tried again later.
 		void Answer()
 		{
 			while (_running)
 			{
 				Thread.Sleep(2 * Step);
-				foreach (string file in Directory.GetFiles(Path.Combine(_root, "inbox"), "*.tif").OrderBy(f => f))
+				try
 				{
-					int channel;
-					lock (FaxChannels)
+					foreach (string file in Directory.GetFiles(Path.Combine(_root, "inbox"), "*.tif").OrderBy(f => f))
 					{
-						channel = FaxChannels.FindIndex(c => c.CanReceive && c.State == ChannelState.Idle);
-						if (channel < 0 || !_running)
-							break;
-						FaxChannels[channel].State = ChannelState.Disconnecting;
+						int channel;
+						lock (FaxChannels)
+						{
+							channel = FaxChannels.FindIndex(c => c.CanReceive && c.State == ChannelState.Idle);
+							if (channel < 0 || !_running)
+								break;
+							FaxChannels[channel].State = ChannelState.Disconnecting;
+						}
+						try { Receive(channel, file); }
+						finally { SetState(channel, ChannelState.Idle); }
 					}
-					Receive(channel, file);
 				}
+				catch {}
 			}
 		}
 
@@ -237,7 +242,6 @@ namespace EtherFax.FaxServer
 			if (filed)
 				File.Delete(file);
 			File.Delete(copy);
-			SetState(channel, ChannelState.Idle);
 		}
 
 		// A channel that is shut down stays so until the board starts again.
