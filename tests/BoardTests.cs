@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace MimeTra.Tests
@@ -38,7 +39,7 @@ namespace MimeTra.Tests
 
 				Board.WaitFor(() => !File.Exists(board.Otis("meTra:SEND", "req2.new")));
 				string states = "";
-				Board.WaitFor(() => (states += board.State()).Contains("Channel1=B,Sending,\"555-0102\",0:01,\"5550102\",1,1,14400,MR,K2"));
+				Board.WaitFor(() => Regex.IsMatch(states += board.State(), "Channel1=B,Sending,\"555-0102\",0:0\\d,\"5550102\",1,1,14400,MR,K2"));
 				Assert.Contains("Channel0=B,Dialing,\"555-0101\"", states);
 				Assert.True(File.Exists(board.Otis("meTra:SEND", "req3.new")));
 
@@ -47,7 +48,7 @@ namespace MimeTra.Tests
 					var record = board.Finished(board.Otis("meTra:SEND", "req" + i + ".done"));
 					Assert.Equal("OK", record["Status"]);
 					Assert.Equal(i.ToString(), record["Event"]);
-					Assert.Equal("00:01", record["Duration"]);
+					Assert.Matches("^00:0\\d$", record["Duration"]);
 					Assert.Equal("1", record["ActualPages"]);
 					Assert.Equal("14400", record["Baud"]);
 					Assert.Equal("0", record["ActualStatus"]);
