@@ -1,8 +1,8 @@
 // Stand-in for the etherFAX board library EtherFax.FaxServer: there is no fax board or phone line
 // here, so the board's channels play out each call in short steps from a folder ($ETHERFAX_ROOT,
 // else "etherfax" under the working directory) with $ETHERFAX_CHANNELS channels, else 2. A sent
-// document is delivered by copying it into sent/ as <number>-<local id>-<time>.tif; a TIFF dropped into inbox/ as
-// <calling>_<called>.tif is received on the first idle receive channel.
+// document is delivered by copying it into sent/ as <number>-<local id>-<time>.tif; a TIFF dropped
+// into inbox/ as <calling>_<called>.tif is received on the first idle receive channel.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

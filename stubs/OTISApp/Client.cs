@@ -34,6 +34,8 @@ namespace OTISApp
 	public class Client
 	{
 		const int ResourceNumber = 1;
+		const int Settings = ResourceNumber + (int)GID.GID_RES;    // the service keeps the number offset
+		const int Running = Settings + (int)GID.GID_RES;           // and writes at that handle plus GID_RES
 		const int NoneWaiting = -1423;   // the status code "no data available for request"
 
 		// One table for every client, as the board's threads and the worker share them.
@@ -59,8 +61,8 @@ namespace OTISApp
 					_root = Path.Combine(Directory.GetCurrentDirectory(), "otis");
 				Directory.CreateDirectory(_root);
 
-				Handles[ResourceNumber + (int)GID.GID_RES] = Load(Path.Combine(_root, "resource.ini"));
-				Handles[ResourceNumber + 2 * (int)GID.GID_RES] = Load(Path.Combine(_root, "resource.state"));
+				Handles[Settings] = Load(Path.Combine(_root, "resource.ini"));
+				Handles[Running] = Load(Path.Combine(_root, "resource.state"));
 				Handles[(int)GID.GID_STATUS] = Load(Path.Combine(_root, "status.txt"));
 				PutLog("Connection opened: " + service + " " + group + " " + version, 0);
 				return 1;
@@ -112,7 +114,7 @@ namespace OTISApp
 					return Next(entry);
 				if (entry.Symbols == null && name == "Count")
 					return Directory.GetFiles(entry.Path, "*.new").Length.ToString();
-				if (handle == ResourceNumber + 2 * (int)GID.GID_RES && name == "TimeStamp")
+				if (handle == Running && name == "TimeStamp")
 					return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
 				// "%Name" asks for a list symbol, kept comma-separated.
