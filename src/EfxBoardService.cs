@@ -71,6 +71,7 @@ namespace MimeTra
 		{
 			_stop = new ManualResetEvent(false);
 			_busy = false;
+			_shutdown = false;
 
 			// The service name comes from the executable file name, so renaming the exe changes
 			// the OTIS identity and the queue names derived from it.
@@ -251,6 +252,8 @@ namespace MimeTra
 					}
 
 					UpdateFaxStatus(jobInfo.Id, e.FaxResult, e);
+					// The finished job leaves the channel, so later states and events don't show it.
+					_fax.FaxChannels[e.Channel].Tag = null;
 				}
 			}
 			catch {}
@@ -271,11 +274,13 @@ namespace MimeTra
 				int dcf = Utility.IntVal(_otis.GetSymbol(_receive, "Next"));
 				if (dcf > 0)
 				{
-					_otis.PutSymbol(dcf, "Event", _eventNumber.ToString(), "");
+					// The board thread and the worker both take numbers, so each takes its own
+					// atomically.
+					long eventNumber = Interlocked.Increment(ref _eventNumber);
+					_otis.PutSymbol(dcf, "Event", (eventNumber - 1).ToString(), "");
 					// The event counter is persisted after every use so numbering continues after
 					// a restart.
-					_eventNumber += 1;
-					_otis.PutSymbol(_res + (int)GID.GID_RES, "EventNumber", _eventNumber.ToString(), "");
+					_otis.PutSymbol(_res + (int)GID.GID_RES, "EventNumber", eventNumber.ToString(), "");
 
 					_otis.PutSymbol(dcf, "ServerName", _serviceName.Substring(2), "");
 					_otis.PutSymbol(dcf, "Channel", e.Channel.ToString(), "");
@@ -321,7 +326,9 @@ namespace MimeTra
 				_busy = true;
 				try
 				{
-					CheckQueue();
+					// A stop asked for just after the wait is seen here, before the board is used.
+					if (!_stop.WaitOne(0))
+						CheckQueue();
 				}
 				catch {}
 				_busy = false;
@@ -330,9 +337,13 @@ namespace MimeTra
 			PutLog(LogLevel.Debug, "Service thread shutdown");
 
 			// When the loop ends from ERRSHUTDOWN, the worker runs the stop sequence itself and
-			// then asks the service controller to stop.
-			OnStop();
-			Stop();
+			// then asks the service controller to stop; a stop that came through OnStop is left
+			// to it.
+			if (_shutdown)
+			{
+				OnStop();
+				Stop();
+			}
 		}
 
 		// Get records from the request queue and process them
@@ -388,6 +399,7 @@ namespace MimeTra
 					break;
 
 				case PRIRIMEXFax.ERRSHUTDOWN:  // Application Shutdown
+					_shutdown = true;
 					_stop.Set();  // signal the worker thread to shutdown
 					break;
 
@@ -420,9 +432,9 @@ namespace MimeTra
 
 			try
 			{
-				_otis.PutSymbol(dcf, "Event", _eventNumber.ToString(), "");
-				_eventNumber += 1;
-				_otis.PutSymbol(_res + (int)GID.GID_RES, "EventNumber", _eventNumber.ToString(), "");
+				long eventNumber = Interlocked.Increment(ref _eventNumber);
+				_otis.PutSymbol(dcf, "Event", (eventNumber - 1).ToString(), "");
+				_otis.PutSymbol(_res + (int)GID.GID_RES, "EventNumber", eventNumber.ToString(), "");
 				string timeStamp = _otis.GetSymbol(_res + (int)GID.GID_RES, "TimeStamp");
 				_otis.PutSymbol(dcf, "DateTime", timeStamp, "");
 
@@ -457,10 +469,12 @@ namespace MimeTra
 							if (files.Length > 1)
 							{
 								// Several comma-separated files are merged into one CCITT G4 temp
-								// TIFF, because each job carries a single SendFile.
+								// TIFF, because each job carries a single SendFile; a merge that
+								// fails (0 pages) fails the request rather than send part of it.
 								faxJob.SendFile = Path.GetTempFileName();
-								ImageUtils.JoinImageFiles(files, faxJob.SendFile, EncoderValue.CompressionCCITT4);
 								jobInfo.DeleteWhenDone = true;
+								if (ImageUtils.JoinImageFiles(files, faxJob.SendFile, EncoderValue.CompressionCCITT4) == 0)
+									throw new IOException("Could not join " + String.Join(",", files));
 							}
 							else
 								faxJob.SendFile = files[0];
@@ -750,19 +764,21 @@ namespace MimeTra
 					int use = Utility.IntVal(_otis.GetSymbol(_res, "Channel" + channel + "Use"));
 					switch (use)
 					{
-						// Use 0 disables the channel. Use 1 and 2 change only the direction flags
-						// and leave Enabled as it was; any other value changes nothing.
+						// Use 0 disables the channel. Use 1 and 2 enable it for one direction
+						// only; any other value changes nothing.
 						case 0:
 							_fax.FaxChannels[channel].Enabled = false;
 							_fax.FaxChannels[channel].SendEnabled = false;
 							break;
 
 						case 1:
+							_fax.FaxChannels[channel].Enabled = true;
 							_fax.FaxChannels[channel].SendEnabled = true;
 							_fax.FaxChannels[channel].ReceiveEnabled = false;
 							break;
 
 						case 2:
+							_fax.FaxChannels[channel].Enabled = true;
 							_fax.FaxChannels[channel].SendEnabled = false;
 							_fax.FaxChannels[channel].ReceiveEnabled = true;
 							break;
@@ -843,6 +859,7 @@ namespace MimeTra
 		private Client _otis;            // OTIS task queue client
 		private ManualResetEvent _stop;  // Worker thread signal
 		private bool _busy;              // worker thread working
+		private bool _shutdown;          // OTIS asked the service to shut down
 		string _serviceName;             // name of this service
 		string _serviceGroup;            // OTIS subsystem
 		int _send;                       // send requests

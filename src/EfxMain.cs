@@ -20,12 +20,12 @@ namespace MimeTra
 				{
 					case "-i":
 					case "-install":
-						InstallService(service, args, true);
+						Environment.ExitCode = InstallService(service, args, true);
 						break;
 
 					case "-r":
 					case "-remove":
-						InstallService(service, args, false);
+						Environment.ExitCode = InstallService(service, args, false);
 						break;
 
 					case "-c":
@@ -68,7 +68,7 @@ namespace MimeTra
 					{
 						// A second argument switches to a user account and also reads the third
 						// argument as the password, which throws when it is missing; that
-						// exception goes to the catch and its rollback.
+						// exception goes to the catch.
 						if (args.Length > 1)
 						{
 							pi.Account = ServiceAccount.User;
@@ -90,10 +90,13 @@ namespace MimeTra
 					else
 						ai.Uninstall(state);
 				}
-				catch
+				catch (Exception ex)
 				{
-					// Any failure rolls back with the same state dictionary and returns -1.
-					ai.Rollback(state);
+					// Any failure is reported and returns -1; only an install that has saved its
+					// state is rolled back.
+					Console.Error.WriteLine(ex.Message);
+					if (install && state.Count > 0)
+						ai.Rollback(state);
 					return -1;
 				}
 			}

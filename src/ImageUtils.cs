@@ -168,6 +168,7 @@ namespace MimeTra
                 // The bitmap built from the HBITMAP doesn't carry the DPI over, so the resolution
                 // is copied back from the 24-bit image.
                 faxImage.SetResolution(newImage.HorizontalResolution, newImage.VerticalResolution);
+                newImage.Dispose();
 
                 return faxImage;
             }

@@ -32,9 +32,9 @@ namespace MimeTra.Tests
 			return Path.Combine(new[] { Root, "otis" }.Concat(parts).ToArray());
 		}
 
-		public void Start()
+		public void Start(EfxBoardService service = null)
 		{
-			Service = new EfxBoardService();
+			Service = service ?? new EfxBoardService();
 			Service.OnStartConsole(new string[0]);
 			WaitFor(() => State().Contains("Status=OK"));
 		}
@@ -42,7 +42,7 @@ namespace MimeTra.Tests
 		public void Stop()
 		{
 			Service.Stop();
-			// the worker thread runs its own stop sequence just after
+			// time for the worker thread to end, and to show a second stop sequence if it ran one
 			Thread.Sleep(500);
 		}
 

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace MimeTra.Tests
@@ -12,7 +13,8 @@ namespace MimeTra.Tests
 		{
 			using (Board board = new Board())
 			{
-				board.Start();
+				CountedStops service = new CountedStops();
+				board.Start(service);
 				Assert.Contains("Channel0=B,Idle", board.State());
 				Assert.Contains("Channel1=B,Idle", board.State());
 				Assert.Contains("Status=Checking Queues", Board.Read(board.Otis("status.txt")));
@@ -24,6 +26,19 @@ namespace MimeTra.Tests
 				Assert.Contains("Status=Shutting Down", Board.Read(board.Otis("status.txt")));
 				Assert.Contains("Service stopped", board.Log());
 				Assert.Contains("Connection closed", board.Log());
+				Assert.Equal(1, service.Stops);
+			}
+		}
+
+		// The stop sequence runs once for a stop the service controller asks for.
+		class CountedStops : EfxBoardService
+		{
+			public int Stops;
+
+			protected override void OnStop()
+			{
+				Interlocked.Increment(ref Stops);
+				base.OnStop();
 			}
 		}
 
@@ -67,12 +82,14 @@ namespace MimeTra.Tests
 			{
 				board.Request("missing", "Actions=SendImage;ToFaxNum=5550100;FaxKey=M;Files=" + Path.Combine(board.Root, "none.tif"));
 				board.Request("other", "Actions=Forward;FaxKey=F");
+				board.Request("partial", "Actions=SendImage;ToFaxNum=5550100;FaxKey=P;Files=" + Board.Page(Path.Combine(board.Root, "page.tif")) + "," + Path.Combine(board.Root, "none.tif"));
 				board.Start();
 
 				var failed = board.Finished(board.Otis("meTra:SEND", "missing.done"));
 				Assert.Equal("", failed["Status"]);
 				Assert.Equal("BadDocFile", failed["Status.Text"]);
 				Assert.False(failed.ContainsKey("Duration"));
+				Assert.Equal("BadDocFile", board.Finished(board.Otis("meTra:SEND", "partial.done"))["Status.Text"]);
 				Assert.Equal("Forward", board.Finished(board.Otis("Forward", "F-other.done"))["Actions"]);
 			}
 		}
