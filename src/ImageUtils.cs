@@ -76,7 +76,6 @@ namespace MimeTra
         #endregion
 
 
-        #region FIXED!
         public static Bitmap ConvertImage(Bitmap bitmap)
         {
             return ConvertImage(bitmap, 0);
@@ -131,7 +130,7 @@ namespace MimeTra
                     // The new height keeps the page's physical aspect ratio at 1728 pixels across.
                     // Example: 1700x2200 at 200x200 dpi gives (2200/200)*1728/(1700/200) =
                     // 11*1728/8.5, about 2236 rows.
-                    rectDst.Height = (int)((((float)bitmap.Height / bitmap.VerticalResolution) * 1728) / ((bitmap.Width / bitmap.HorizontalResolution)));
+                    rectDst.Height = (int)(((bitmap.Height / bitmap.VerticalResolution) * FaxPixelWidth) / ((bitmap.Width / bitmap.HorizontalResolution)));
                 }
                 else
                 {
@@ -222,7 +221,7 @@ namespace MimeTra
                         // Tag 278 is TIFF RowsPerStrip. Only its low two bytes are read,
                         // little-endian. When the tag is absent, the whole height is treated as
                         // one strip.
-                        rowsInStrip = (((int)pi.Value[1] << 8) | (int)pi.Value[0]);
+                        rowsInStrip = ((pi.Value[1] << 8) | pi.Value[0]);
                     }
                     catch
                     {
@@ -415,8 +414,6 @@ namespace MimeTra
             // used above has equal channels, so the order doesn't change the result.
             return (uint)((((b) & 0xff) | (((r) & 0xff) << 8) | (((g) & 0xff) << 16)));
         }
-        #endregion
-
         #endregion
     }
 }
