@@ -614,7 +614,7 @@ namespace MimeTra
 					// caller's catch skips closing the record.
 					FaxJobInfo jobInfo = (FaxJobInfo)_fax.FaxChannels[sendEventArgs.Channel].Tag;
 					PutLog(String.Format("SendChan{0} {1}:{2}:{3}:{4}:{5}:{6}:{7}",
-							sendEventArgs.Channel, dcf, (string)jobInfo.Job.Tag,
+							sendEventArgs.Channel, dcf, jobInfo.Job.Tag,
 							jobInfo.Job.DialNumber, sendEventArgs.RemoteId, sendEventArgs.PagesDelivered, durationField, status) );
 				}
 				else if (obj.GetType() == typeof(FaxReceiveEventArgs))
@@ -729,7 +729,7 @@ namespace MimeTra
 							_fax.FaxChannels[channel].RemoteId, page,
 							jobInfo != null ? jobInfo.Job.TotalPages : 0,
 							_fax.FaxChannels[channel].ConnectSpeed, "MR",
-							jobInfo != null ? (string)jobInfo.Job.Tag : "");
+							jobInfo != null ? jobInfo.Job.Tag : "");
 					}
 					catch {}
 				}
@@ -751,8 +751,7 @@ namespace MimeTra
 				// channels beyond the OTIS count keep their profile settings.
 				if (configuredChannelCount != _fax.FaxChannels.Count)
 				{
-					string configLog = string.Format("Configuration mismatch: {0} has {1} channels configured, etherFAX profile has {2}", _serviceName.Substring(2), configuredChannelCount, _fax.FaxChannels.Count);
-					PutLog(LogLevel.Warn, configLog);
+					PutLog(LogLevel.Warn, string.Format("Configuration mismatch: {0} has {1} channels configured, etherFAX profile has {2}", _serviceName.Substring(2), configuredChannelCount, _fax.FaxChannels.Count));
 					if (configuredChannelCount > _fax.FaxChannels.Count)
 						configuredChannelCount = _fax.FaxChannels.Count;
 				}
